@@ -15,13 +15,13 @@ namespace Librarby.Tests
         {
             Scene.Objects.Clear();
             LibrarbyAPI.DeflateClip = null;
+            Directory.CreateDirectory("BepInEx/config");
             File.Delete(ConfigPath);
             Console.SetOut(log);
         }
 
         private string Start(string config, params string[] args)
         {
-            Directory.CreateDirectory("BepInEx/config");
             if (config != "") File.WriteAllText(ConfigPath, "[Debug.Deflate]\n" + config);
             Example.Program.Main(args);
             return log.ToString();
